@@ -29,12 +29,9 @@ namespace NekoList {
             // text comes out blurry on every 4K display.  Must run
             // before anything creates a window.
             try { SetProcessDpiAwarenessContext(new IntPtr(-4)); } catch (Exception) { }
-            // The switch only takes effect when it follows the folder argument: the folder is
-            // always args[0] and the output path is the word right after /csv, so "/csv x y" with
-            // /csv first falls through to the window.
             int ci = Array.FindIndex(args, a => a.Equals("/csv", StringComparison.OrdinalIgnoreCase));
-            if (ci > 0 && ci + 1 < args.Length)
-                Environment.Exit(MainForm.Cli(args[0], args[ci + 1]));
+            if (ci >= 0 && ci + 2 < args.Length)
+                Environment.Exit(MainForm.Cli(args[ci + 1], args[ci + 2]));
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             var f = new MainForm();
