@@ -10,7 +10,7 @@ namespace NekoList.Tests {
         readonly string root = Path.Combine(Path.GetTempPath(), "nekolist-" + Guid.NewGuid().ToString("N"));
         string Data { get { return root + "-data"; } }
 
-        void Put(string rel, string text) {
+        internal static void Put(string root, string rel, string text) {
             string p = Path.Combine(root, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(p));
             File.WriteAllText(p, text);
@@ -36,8 +36,8 @@ namespace NekoList.Tests {
 
         [Fact]
         public void CsvExportListsTotalsDuplicatesAndChanges() {
-            Put("10.txt", "1"); Put("2.txt", "1"); Put(@"b/same.txt", "abc");
-            Put(@"sub/a.txt", "abcd"); Put(@"sub/zz/same.txt", "abc");
+            Put(root, "10.txt", "1"); Put(root, "2.txt", "1"); Put(root, @"b/same.txt", "abc");
+            Put(root, @"sub/a.txt", "abcd"); Put(root, @"sub/zz/same.txt", "abc");
             Directory.CreateDirectory(Data);
             string csv = Path.Combine(Data, "out.csv"), stdout;
             var rows = Export(csv, out stdout);
@@ -49,7 +49,7 @@ namespace NekoList.Tests {
             Assert.Equal(new[] { "", "重複", "", "", "重複", "", "", "" }, rows.Select(r => r[13]));
             Assert.DoesNotContain("なくなった", stdout);
 
-            Put("new.txt", "n"); Put("2.txt", "22"); File.Delete(Path.Combine(root, "10.txt"));
+            Put(root, "new.txt", "n"); Put(root, "2.txt", "22"); File.Delete(Path.Combine(root, "10.txt"));
             rows = Export(csv, out stdout);
             Assert.Equal("変わった", rows.Single(r => r[0] == "2.txt")[14]);
             Assert.Equal("新しい", rows.Single(r => r[0] == "new.txt")[14]);
@@ -58,14 +58,14 @@ namespace NekoList.Tests {
 
         [Fact]
         public void DepthLimitListsButDoesNotOpen() {
-            Put(@"sub/inner/deep.txt", "x"); Put("top.txt", "x");
+            Put(root, @"sub/inner/deep.txt", "x"); Put(root, "top.txt", "x");
             var rels = Scanner.Scan(root, 2, false, CancellationToken.None).Select(i => i.Rel).OrderBy(r => r);
             Assert.Equal(new[] { "sub", @"sub\inner", "top.txt" }, rels);
         }
 
         [Fact]
         public void HiddenFilesOnlyWhenAskedFor() {
-            Put(".hidden", "x"); Put("shown.txt", "x");
+            Put(root, ".hidden", "x"); Put(root, "shown.txt", "x");
             Assert.Equal(new[] { "shown.txt" }, Scanner.Scan(root, 0, false, CancellationToken.None).Select(i => i.Name));
             Assert.Equal(2, Scanner.Scan(root, 0, true, CancellationToken.None).Count);
         }

@@ -14,10 +14,8 @@ namespace NekoList.Tests {
         readonly MainForm form;
 
         public WindowTests() {
-            foreach (var p in new[] { "a.pdf", @"b/big.txt", "c.txt", ".h" }) {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, p)));
-                File.WriteAllText(Path.Combine(root, p), p == @"b/big.txt" ? new string('x', 2048) : "x");
-            }
+            ScanTests.Put(root, "a.pdf", "x"); ScanTests.Put(root, @"b/big.txt", new string('x', 2048));
+            ScanTests.Put(root, "c.txt", "x"); ScanTests.Put(root, ".h", "x");
             File.SetLastWriteTime(Path.Combine(root, "c.txt"), new DateTime(2020, 1, 1));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", root + "-data");
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
