@@ -23,11 +23,11 @@ namespace NekoList {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct WIN32_FIND_DATA {
             public uint attr;
-            public uint c1, c2;
-            public uint a1, a2;
-            public uint w1, w2;
+            public uint createdLow, createdHigh;
+            public uint accessedLow, accessedHigh;
+            public uint writtenLow, writtenHigh;
             public uint sizeHigh, sizeLow;
-            public uint r0, r1;
+            public uint reserved0, reserved1;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string name;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)] public string alt;
         }
@@ -90,8 +90,8 @@ namespace NekoList {
                         Depth = depth,
                         Cloud = !isDir && (d.attr & (OFFLINE | RECALL)) != 0,
                         Size = isDir ? 0 : (long)((ulong)d.sizeHigh << 32 | d.sizeLow),
-                        Mod = Time(d.w2, d.w1),
-                        Created = Time(d.c2, d.c1),
+                        Mod = Time(d.writtenHigh, d.writtenLow),
+                        Created = Time(d.createdHigh, d.createdLow),
                     };
                     list.Add(it);
                     Count++;

@@ -14,7 +14,7 @@
 
 /* WIN32_FIND_DATA as Scanner.cs declares it. */
 typedef struct {
-    uint32_t attr, c1, c2, a1, a2, w1, w2, sizeHigh, sizeLow, r0, r1;
+    uint32_t attr, createdLow, createdHigh, accessedLow, accessedHigh, writtenLow, writtenHigh, sizeHigh, sizeLow, reserved0, reserved1;
     uint16_t name[260], alt[14];
 } FindData;
 
@@ -68,9 +68,9 @@ static int fill(DIR *dir, FindData *d) {
         if (S_ISDIR(st.st_mode)) d->attr |= 0x10;
         if (S_ISLNK(st.st_mode)) d->attr |= 0x400 | (fstatat(dirfd(dir), e->d_name, &to, 0) == 0 && S_ISDIR(to.st_mode) ? 0x10 : 0);
         if (S_ISREG(st.st_mode)) { d->sizeHigh = (uint32_t)((uint64_t)st.st_size >> 32); d->sizeLow = (uint32_t)st.st_size; }
-        filetime(st.st_ctim, &d->c1, &d->c2);
-        filetime(st.st_atim, &d->a1, &d->a2);
-        filetime(st.st_mtim, &d->w1, &d->w2);
+        filetime(st.st_ctim, &d->createdLow, &d->createdHigh);
+        filetime(st.st_atim, &d->accessedLow, &d->accessedHigh);
+        filetime(st.st_mtim, &d->writtenLow, &d->writtenHigh);
     }
     if (e->d_name[0] == '.') d->attr |= 0x2;
     widen(e->d_name, d->name, 260);
