@@ -77,7 +77,7 @@ namespace NekoList {
         public static List<KeyValuePair<string, Func<Item, string>>> Expand(IList<Item> items, IList<string> cols) {
             var cells = new List<KeyValuePair<string, Func<Item, string>>>();
             foreach (var k in cols) {
-                if (k != "levels") { string key = k; cells.Add(new KeyValuePair<string, Func<Item, string>>(Header(key), it => Safe(Cell(it, key), key))); continue; }
+                if (k != "levels") { cells.Add(new KeyValuePair<string, Func<Item, string>>(Header(k), it => Safe(Cell(it, k), k))); continue; }
                 // The level count is the number of path parts, minus the file name for files. For
                 // "a\b\c.txt" that gives two folder levels, and the folder "a\b" also gives two.
                 int max = items.Count == 0 ? 1 : items.Max(x => { var p = x.Rel.Split('\\').Length; return p - (x.IsDir ? 0 : 1); });
